@@ -173,7 +173,7 @@ namespace SpyroLauncher
                 wc.Encoding = Encoding.UTF8;
                 wc.Headers[HttpRequestHeader.UserAgent] = "spyro-eternal-night-pc launcher";
                 string content;
-                try { content = wc.DownloadString(Collection + FileName(state)); }
+                try { content = wc.DownloadString(state.Settings.Get("patch_collection", Collection) + FileName(state)); }
                 catch (WebException e)
                 {
                     HttpWebResponse r = e.Response as HttpWebResponse;
