@@ -31,16 +31,10 @@ namespace SpyroLauncher.Tests
             using (Process launcher = Process.Start(start))
             {
                 string found = "";
-                Ui.Until(() => (found = Xdotool("search --name \"" + state.Info.Title + "\"")).Length > 0, 30);
+                Ui.Until(() => (found = Port.Xdotool("search --name \"" + state.Info.Title + "\"")).Length > 0, 30);
                 launcher.Kill();
                 Assert.That(found, Is.Not.Empty);
             }
-        }
-
-        static string Xdotool(string args)
-        {
-            var start = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process p = Process.Start(start)) { string o = p.StandardOutput.ReadToEnd().Trim(); p.WaitForExit(); return o; }
         }
 
         [Test]

@@ -55,6 +55,13 @@ namespace SpyroLauncher.Tests
             }
         }
 
+        // What xdotool printed, empty when it found nothing.
+        public static string Xdotool(string args)
+        {
+            var start = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process p = Process.Start(start)) { string o = p.StandardOutput.ReadToEnd().Trim(); p.WaitForExit(); return o; }
+        }
+
         // A program on PATH, ahead of the stand-ins, that notes the argument it was started with.
         public static string Recorder(string name)
         {
