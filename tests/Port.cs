@@ -157,12 +157,6 @@ namespace SpyroLauncher.Tests
                 return true;
             };
         }
-
-        // Presses keys for real (XTEST), so the X server's keyboard state changes as a player's would.
-        public static Func<Form, bool> Keys(Type form, params string[] xdotool)
-        {
-            return f => { if (!form.IsInstanceOfType(f)) return false; Port.Run("xdotool", string.Join(" ", xdotool)); return true; };
-        }
     }
 
     static class Ui
