@@ -129,6 +129,46 @@ namespace SpyroLauncher.Tests
             Assert.That(File.Exists(Pnach.LocalPath(state)), Is.False);
         }
 
+        static bool Press(Form capture, Keys key)
+        {
+            var msg = new Message();
+            object[] args = { msg, key };
+            return (bool)capture.GetType().GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(capture, args);
+        }
+
+        [Test]
+        public void ControlsRebindWarnAndReachKeysIni()
+        {
+            GameState state = Port.Installed();
+            string opened = Port.Recorder("notepad.exe");
+            Open(state, "page.controls");
+            using (var dialogs = new Dialogs(capture =>
+            {
+                Press(capture, Keys.F1);
+                Assert.That(Field<Label>(capture, "warning").Text, Is.EqualTo(T.Format("capture.reserved", Keys.F1)));
+                Press(capture, Keys.Oemcomma);
+                Assert.That(Field<Label>(capture, "warning").Text, Is.EqualTo(T.Get("capture.unknown")));
+                Ui.Find<CheckBox>(capture, T.Get("capture.add")).Checked = true;
+                Press(capture, Keys.Q);
+                return true;
+            }, Dialogs.Click(T.Get("capture.none"))))
+            {
+                Ui.Click(form, KeysFile.Default("cross"));
+                Ui.Click(form, KeysFile.Default("start"));
+            }
+            Ui.Click(form, T.Get("controls.open"));
+            Assert.That(Ui.Until(() => File.Exists(opened)), Is.True);
+            Assert.That(File.ReadAllText(opened).Trim(), Is.EqualTo(state.KeysPath));
+            Field<ComboBox>(form, "mouseStick").SelectedIndex = 2;
+            Field<NumericUpDown>(form, "mouseSpeed").Value = 2.5M;
+            Field<ComboBox>(form, "mouseInvert").SelectedIndex = 3;
+            Ui.Click(form, T.Get("save"));
+            var keys = new KeysFile(state.KeysPath);
+            Assert.That(keys.Get("cross", ""), Is.EqualTo(KeysFile.Default("cross") + ", Q"));
+            Assert.That(keys.Get("start", ""), Is.EqualTo("none"));
+            Assert.That(keys.Get("mouse_stick", "") + keys.Get("mouse_speed", "") + keys.Get("mouse_invert", ""), Is.EqualTo("right2.5both"));
+        }
+
         [Test]
         public void SavesBackUpRefuseANonCardAndOpenTheFolder()
         {
