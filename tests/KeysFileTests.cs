@@ -34,6 +34,7 @@ namespace SpyroLauncher.Tests
         [Test]
         public void NamesFollowTheGamesWords()
         {
+            // Fresh puts the user32 stand-in beside the tests, where KeyName's Shift reaches it.
             Port.Fresh();
             Assert.That(KeysFile.Default("cross"), Is.EqualTo("Space, Enter, Keypad Enter"));
             Assert.That(KeysFile.Default("Cross"), Is.EqualTo("none"));

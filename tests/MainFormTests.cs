@@ -27,13 +27,11 @@ namespace SpyroLauncher.Tests
         public void StartFindsTheCheckoutAndOpensTheWindow()
         {
             GameState state = Port.Fresh();
-            var start = new ProcessStartInfo("mono", "SpyroLauncher.exe") { UseShellExecute = false };
-            using (Process launcher = Process.Start(start))
+            string window;
+            using (Process launcher = Port.Launch(state, out window))
             {
-                string found = "";
-                Ui.Until(() => (found = Port.Xdotool("search --name \"" + state.Info.Title + "\"")).Length > 0, 30);
                 launcher.Kill();
-                Assert.That(found, Is.Not.Empty);
+                Assert.That(window, Is.Not.Empty);
             }
         }
 

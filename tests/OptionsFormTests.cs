@@ -199,13 +199,11 @@ namespace SpyroLauncher.Tests
             Field<ComboBox>(form, "language").SelectedIndex = 2;
             Ui.Click(form, T.Get("save"));
             Assert.That(new GameState(state.Root).Settings.Get("language", ""), Is.EqualTo("pt"));
-            var start = new ProcessStartInfo("mono", "SpyroLauncher.exe") { UseShellExecute = false };
-            using (Process launcher = Process.Start(start))
+            string main, options = "";
+            using (Process launcher = Port.Launch(state, out main))
             {
-                string main = "", options = "";
-                Ui.Until(() => (main = Port.Xdotool("search --onlyvisible --name \"" + state.Info.Title + "\"")).Length > 0, 30);
                 // The Options button, whose window is titled "Opções" in Portuguese and "Options" in English.
-                Port.Xdotool("mousemove --window " + main.Split('\n')[0] + " 288 362 click 1");
+                Port.Xdotool("mousemove --window " + main + " 288 362 click 1");
                 Ui.Until(() => (options = Port.Xdotool("search --onlyvisible --name \"^Op.*es$\"")).Length > 0, 30);
                 launcher.Kill();
                 Assert.That(options, Is.Not.Empty);

@@ -55,6 +55,16 @@ namespace SpyroLauncher.Tests
             }
         }
 
+        // The launcher started as stubs/start starts it, and the id of its main window once shown (empty if it never is).
+        public static Process Launch(GameState state, out string window)
+        {
+            Process launcher = Process.Start(new ProcessStartInfo("mono", "SpyroLauncher.exe") { UseShellExecute = false });
+            string found = "";
+            Ui.Until(() => (found = Xdotool("search --onlyvisible --name \"" + state.Info.Title + "\"")).Length > 0, 30);
+            window = found.Split('\n')[0];
+            return launcher;
+        }
+
         // What xdotool printed, empty when it found nothing.
         public static string Xdotool(string args)
         {

@@ -31,9 +31,9 @@ namespace SpyroLauncher.Tests
         public void OnlyACardOfOneMebibyteOrMoreWithItsHeaderIsACard()
         {
             string card = Path.GetTempFileName(), small = Path.GetTempFileName(), other = Path.GetTempFileName();
-            File.WriteAllBytes(card, OptionsFormTests.Card());
-            byte[] head = new byte[1024 * 1024 - 1];
-            Array.Copy(OptionsFormTests.Card(), head, 64);
+            byte[] image = OptionsFormTests.Card(), head = new byte[1024 * 1024 - 1];
+            File.WriteAllBytes(card, image);
+            Array.Copy(image, head, 64);
             File.WriteAllBytes(small, head);
             File.WriteAllBytes(other, new byte[8 * 1024 * 1024]);
             Assert.That(MemoryCard.IsCard(card), Is.True);
@@ -47,12 +47,13 @@ namespace SpyroLauncher.Tests
         {
             GameState state = Port.Installed();
             string import = Path.Combine(state.Root, "import.ps2");
-            File.WriteAllBytes(import, OptionsFormTests.Card());
+            byte[] image = OptionsFormTests.Card();
+            File.WriteAllBytes(import, image);
             Assert.That(MemoryCard.Backup(state), Is.Null);
             Assert.That(MemoryCard.Replace(state, import), Is.Null);
             Assert.That(Assert.Throws<InvalidDataException>(() => MemoryCard.Replace(state, state.Script)).Message, Is.EqualTo(T.Get("notACard")));
             string backup = MemoryCard.Replace(state, import);
-            Assert.That(File.ReadAllBytes(backup), Is.EqualTo(OptionsFormTests.Card()));
+            Assert.That(File.ReadAllBytes(backup), Is.EqualTo(image));
             File.Move(backup, Path.Combine(MemoryCard.BackupDir(state), "SpyroEternalNight-2026-01-02_10-00-00.ps2"));
             File.WriteAllText(Path.Combine(MemoryCard.BackupDir(state), "SpyroEternalNight-2025-12-31_23-59-59.ps2"), "");
             File.WriteAllText(Path.Combine(MemoryCard.BackupDir(state), "SpyroEternalNight-2026-06-01_00-00-00.ps2"), "");
