@@ -49,9 +49,11 @@ namespace SpyroLauncher {
             if (!File.Exists(path)) return null;
             Directory.CreateDirectory(BackupDir(state));
             // The year-first timestamp makes names sort lexically in time order, which Backups
-            // relies on.
-            string copy = Path.Combine(BackupDir(state), state.Info.Name + "-"
-                + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".ps2");
+            // relies on; another copy within the same second takes the next number, after it.
+            string stamp = Path.Combine(BackupDir(state), state.Info.Name + "-"
+                + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss"));
+            string copy = stamp + ".ps2";
+            for (int n = 2; File.Exists(copy); n++) copy = stamp + "_" + n + ".ps2";
             File.Copy(path, copy, false);
             return copy;
         }
