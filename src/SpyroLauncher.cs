@@ -138,8 +138,8 @@ namespace SpyroLauncher
         Process process;
         readonly object gate = new object();   // one log line at a time, even when exit runs together with a read
         /// <summary>
-        /// Created in Start and disposed and cleared in the Exited handler. Write checks it under
-        /// gate.
+        /// Created in Start and disposed and cleared in the Exited handler, as is process. Write
+        /// checks it under gate.
         /// </summary>
         StreamWriter log;
         /// <summary>
@@ -189,8 +189,8 @@ namespace SpyroLauncher
                 int code = process.ExitCode;
                 Write("launcher: build-game.ps1 ended with exit code " + code + (Cancelled ? " (cancelled)" : ""));
                 // Disposing under gate means a Write that races with exit sees either a live
-                // writer or null.
-                lock (gate) { log.Dispose(); log = null; }
+                // writer or null, and Cancel either a live process or null.
+                lock (gate) { log.Dispose(); log = null; process.Dispose(); process = null; }
                 // Raised on the thread that runs Exited, not on the UI thread.
                 if (Finished != null) Finished(code, LogPath);
             };
@@ -213,7 +213,7 @@ namespace SpyroLauncher
         public void Cancel()
         {
             // Nothing to do before Start or after the process has ended.
-            if (process == null || process.HasExited) return;
+            lock (gate) if (process == null || process.HasExited) return;
             Cancelled = true;
             try
             {
