@@ -303,8 +303,9 @@ namespace SpyroLauncher {
                 lock (pending) pending.Enqueue(text); };
             runner.Finished += delegate(int code, string log) {
                 // Finished may be raised on another thread, so OnFinished is passed to the UI
-                // thread with BeginInvoke.
-                BeginInvoke(new Action(delegate { OnFinished(code, log, makeFaster); })); };
+                // thread with BeginInvoke; a window closed during the build has nothing to update.
+                try { BeginInvoke(new Action(delegate { OnFinished(code, log, makeFaster); })); }
+                catch (InvalidOperationException) { } };
             logBox.Clear();
             bar.Value = 0;
             progressStatus.Text = parser.Status;
@@ -396,10 +397,12 @@ namespace SpyroLauncher {
 
         private void OnCancel() {
             // Asks for confirmation first. The button is then disabled so the request is sent
-            // once; OnFinished later reads the runner's Cancelled flag and reports cancellation.
+            // once; OnFinished later reads the runner's Cancelled flag and reports cancellation. A
+            // build that ended while the question was open has nothing left to cancel.
             if (runner == null) return;
             if (MessageBox.Show(this, T.Get("confirmCancel"), Text,
-                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes
+                || runner == null) return;
             cancel.Enabled = false;
             runner.Cancel();
         }
@@ -425,14 +428,15 @@ namespace SpyroLauncher {
                 foreach (KeyValuePair<string, string> pair in state.PlayEnvironment())
                     start.EnvironmentVariables[pair.Key] = pair.Value;
                 game = System.Diagnostics.Process.Start(start);
-                // Exited fires only with EnableRaisingEvents set. The handler marshals back to the
+                // Exited fires only with EnableRaisingEvents set, which comes after the handler so
+                // that a game that ends at once is not missed. The handler marshals back to the
                 // UI thread to clear game, restore the window and re-enable the actions.
-                game.EnableRaisingEvents = true;
                 game.Exited += delegate { BeginInvoke(new Action(delegate {
                     game = null;
                     WindowState = FormWindowState.Normal;
                     RefreshState();
                 })); };
+                game.EnableRaisingEvents = true;
                 // The launcher minimises while the game runs, and RefreshState shows the running
                 // status with actions disabled.
                 WindowState = FormWindowState.Minimized;
@@ -464,14 +468,16 @@ namespace SpyroLauncher {
 
         private void OnClosing(object sender, FormClosingEventArgs e) {
             // Closing during a build needs confirmation: No cancels the close, and Yes asks the
-            // runner to stop and lets the window close.
+            // runner to stop, unless the build ended meanwhile, and lets the window close with
+            // the timer stopped.
             if (runner == null) return;
             if (MessageBox.Show(this, T.Get("confirmCancel"), Text,
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) {
                 e.Cancel = true;
                 return;
             }
-            runner.Cancel();
+            if (runner != null) runner.Cancel();
+            flush.Stop();
         }
     }
 }

@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
 
@@ -134,6 +136,29 @@ namespace SpyroLauncher.Tests
                 Assert.That(Ui.Until(() => Ui.Shows(form, T.Get("cancelled"))), Is.True);
             }
             Assert.That(state.Installed, Is.False);
+
+            // Closing the window asks the same question: Yes during the build ends it, and Yes
+            // once the build has ended meanwhile just closes the window.
+            string logs = Path.Combine(state.Work, "logs");
+            Func<string> last = () => File.ReadAllText(Directory.GetFiles(logs).Max());
+            Exception lost = null;
+            ThreadExceptionEventHandler keep = (s, e) => lost = e.Exception;
+            Application.ThreadException += keep;
+            foreach (bool ended in new[] { false, true })
+            {
+                form.Dispose();
+                Open(state);
+                using (new Dialogs(Dialogs.Pick(iso), f => (!ended || last().Contains("exit code 0")) && Dialogs.Click("Yes")(f)))
+                {
+                    Ui.Click(form, T.Get("install"));
+                    Assert.That(Ui.Until(() => Ui.Shows(form, T.Get("stage.port"))), Is.True);
+                    form.Close();
+                    Assert.That(Ui.Until(() => form.IsDisposed && last().Contains(ended ? "exit code 0" : "(cancelled)")), Is.True);
+                }
+            }
+            Application.ThreadException -= keep;
+            Assert.That(lost, Is.Null);
+            Assert.That(state.Installed, Is.True);
         }
 
         [Test]
