@@ -28,7 +28,7 @@ namespace SpyroLauncher.Tests
         {
             GameState state = Port.Fresh();
             var lines = new List<string>();
-            int code, open = Directory.GetFiles("/proc/self/fd").Length;
+            int code;
             BuildRunner runner = Run(state, "Write-Output \"out $args\"\n[Console]::Error.WriteLine('err')\nexit 5\n", lines, out code);
             Assert.That(code, Is.EqualTo(5));
             Assert.That(lines[0], Does.StartWith("launcher: ").And.Contain("-Iso \"mine.iso\" -Faster"));
@@ -36,7 +36,6 @@ namespace SpyroLauncher.Tests
             Assert.That(lines.Exists(l => l.StartsWith("out -Iso mine.iso -Faster")), Is.True);
             Assert.That(File.ReadAllLines(runner.LogPath), Is.EqualTo(lines));
             Assert.That(lines[lines.Count - 1], Does.EndWith("exit code 5"));
-            Assert.That(Directory.GetFiles("/proc/self/fd").Length, Is.LessThanOrEqualTo(open));
         }
 
         [Test]

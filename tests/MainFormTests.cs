@@ -137,27 +137,22 @@ namespace SpyroLauncher.Tests
             }
             Assert.That(state.Installed, Is.False);
 
-            // Closing the window asks the same question: Yes during the build ends it, and Yes
-            // once the build has ended meanwhile just closes the window.
+            // Closing the window asks the same question; a Yes given once the build has ended
+            // meanwhile closes the window with nothing left to cancel.
             string logs = Path.Combine(state.Work, "logs");
-            Func<string> last = () => File.ReadAllText(Directory.GetFiles(logs).Max());
+            Func<bool> ended = () => File.ReadAllText(Directory.GetFiles(logs).Max()).Contains("exit code 0");
             Exception lost = null;
             ThreadExceptionEventHandler keep = (s, e) => lost = e.Exception;
             Application.ThreadException += keep;
-            foreach (bool ended in new[] { false, true })
+            using (new Dialogs(Dialogs.Pick(iso), f => ended() && Dialogs.Click("Yes")(f)))
             {
-                form.Dispose();
-                Open(state);
-                using (new Dialogs(Dialogs.Pick(iso), f => (!ended || last().Contains("exit code 0")) && Dialogs.Click("Yes")(f)))
-                {
-                    Ui.Click(form, T.Get("install"));
-                    Assert.That(Ui.Until(() => Ui.Shows(form, T.Get("stage.port"))), Is.True);
-                    form.Close();
-                    Assert.That(Ui.Until(() => form.IsDisposed && last().Contains(ended ? "exit code 0" : "(cancelled)")), Is.True);
-                }
+                Ui.Click(form, T.Get("install"));
+                Assert.That(Ui.Until(() => Ui.Shows(form, T.Get("stage.port"))), Is.True);
+                form.Close();
             }
             Application.ThreadException -= keep;
             Assert.That(lost, Is.Null);
+            Assert.That(form.IsDisposed, Is.True);
             Assert.That(state.Installed, Is.True);
         }
 

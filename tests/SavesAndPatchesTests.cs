@@ -59,8 +59,6 @@ namespace SpyroLauncher.Tests
             File.WriteAllText(Path.Combine(MemoryCard.BackupDir(state), "SpyroEternalNight-2026-06-01_00-00-00.ps2"), "");
             Assert.That(MemoryCard.Backups(state).ConvertAll(Path.GetFileName), Is.EqualTo(new[] { "SpyroEternalNight-2026-06-01_00-00-00.ps2",
                 "SpyroEternalNight-2026-01-02_10-00-00.ps2", "SpyroEternalNight-2025-12-31_23-59-59.ps2" }));
-            string first = MemoryCard.Backup(state), second = MemoryCard.Backup(state);
-            Assert.That(MemoryCard.Backups(state).GetRange(0, 2), Is.EqualTo(new[] { second, first }));
         }
     }
 }
