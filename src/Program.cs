@@ -8,17 +8,12 @@
  */
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Resources;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Forms;
-using System.IO.Compression;
 using System.Text;
 using System.Net;
-using System.Security.Cryptography;
 
 namespace SpyroLauncher
 {
