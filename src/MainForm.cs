@@ -277,9 +277,9 @@ namespace SpyroLauncher {
                 // If the drive cannot be queried, the exception is swallowed and the build goes
                 // ahead without a warning. Example: with 5 GB free, the message shows 5 whole
                 // gigabytes, truncated, and the build proceeds only on Yes.
-                long root = new DriveInfo(Path.GetPathRoot(state.Root)).AvailableFreeSpace;
-                if (root < NeededBytes
-                    && MessageBox.Show(this, T.Format("lowSpace", root / (1024L * 1024 * 1024), 8L),
+                long free = new DriveInfo(Path.GetPathRoot(state.Root)).AvailableFreeSpace;
+                if (free < NeededBytes
+                    && MessageBox.Show(this, T.Format("lowSpace", free / (1024L * 1024 * 1024), 8L),
                            Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
                     return;
             } catch (Exception) { }

@@ -136,7 +136,7 @@ namespace SpyroLauncher
         public string Author = "";
         public string Description = "";
         /// <summary>
-        /// Counts only lines whose key is "patch"; the shown parser never resets it.
+        /// Counts only lines whose key is "patch".
         /// </summary>
         public int Lines;
     }

@@ -599,7 +599,7 @@ namespace SpyroLauncher
         public static string Default(string button)
         {
             // A linear search by exact, case-sensitive name.
-            foreach (string[] property in Buttons) if (property[0] == button) return property[1];
+            foreach (string[] entry in Buttons) if (entry[0] == button) return entry[1];
             return "none";
         }
 
